@@ -8,7 +8,6 @@ using System.Text;
 using Torvoza.Core;
 using Torvoza.Common;
 using Microsoft.Practices.EnterpriseLibrary.Data;
-using Torvoza.Eip.Common;
 
 namespace Torvoza.Eip.DAL.Controls
 {

@@ -5,10 +5,9 @@ using System.Text;
 using System.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using System.Data.Common;
-using Torvoza.Common.QueryManager;
+using Torvoza.Common;
 using Torvoza.Core;
 using Torvoza.Common.Dal;
-using Torvoza.Eip.DAL.Right;
 
 
 namespace Torvoza.Eip.DAL.Controls
@@ -47,7 +46,7 @@ namespace Torvoza.Eip.DAL.Controls
                     sql.AppendLine("WHERE NOT EXISTS (");
                     sql.AppendLine(strSQL);
                     sql.AppendLine("  AND CostAccountNo = A.CostAccountNo)");
-                    sql.AppendLine(Right.Right.GetRightSQL(RightType.CostAccount, userNo, "A.CostAccountNo"));
+                    sql.AppendLine(Right.GetRightSQL(Right.RightType.CostAccount, userNo, "A.CostAccountNo"));
                     strSQL = sql.ToString();
                 }
 
@@ -74,7 +73,7 @@ namespace Torvoza.Eip.DAL.Controls
             QueryManager qm = GetQueryManager(queryCondition, conditonTableName, db, conn);
             string strRightSQL = string.Empty;
             if (qm != null)
-                strRightSQL = Right.Right.GetRightSQL(RightType.CostAccount, qm.GetDataByID(QueryManager.ID_USER), "A.CostAccountNo");
+                strRightSQL = Right.GetRightSQL(Right.RightType.CostAccount, qm.GetDataByID(QueryManager.ID_USER), "A.CostAccountNo");
 
             if (qm == null || (string.IsNullOrEmpty(qm.GetConditionSQL()) && !emptyReturnAllData && string.IsNullOrWhiteSpace(strRightSQL)))
                 return "";
@@ -156,7 +155,7 @@ namespace Torvoza.Eip.DAL.Controls
                         sql.AppendLine("SELECT CostAccountNo, Abbrev");
                         sql.AppendLine("FROM CostAccount A");
                         sql.AppendLine("WHERE NOT EXISTS (" + strSQL + " AND CostAccountNo = A.CostAccountNo)");
-                        sql.AppendLine(Right.Right.GetRightSQL(RightType.CostAccount, userNo, "A.CostAccountNo"));
+                        sql.AppendLine(Right.GetRightSQL(Right.RightType.CostAccount, userNo, "A.CostAccountNo"));
                         sql.AppendLine("ORDER BY CostAccountNo");
                         strSQL = sql.ToString();
                     }
@@ -173,7 +172,7 @@ namespace Torvoza.Eip.DAL.Controls
                         sql.AppendLine("      FROM CostAccount A");
                         sql.AppendLine("      WHERE NOT EXISTS (" + GetFindSQL(dsFindCondition, db, conn, out cmd, false, qm));
                         sql.AppendLine("          AND CostAccountNo = A.CostAccountNo)");
-                        sql.AppendLine(Right.Right.GetRightSQL(RightType.CostAccount, userNo, "A.CostAccountNo"));
+                        sql.AppendLine(Right.GetRightSQL(Right.RightType.CostAccount, userNo, "A.CostAccountNo"));
                     }
                     else
                         sql.AppendLine(" " + GetFindSQL(dsFindCondition, db, conn, out cmd, true, qm));
@@ -258,7 +257,7 @@ namespace Torvoza.Eip.DAL.Controls
             qm.AddSQLCondition("Abbrev", "A.Abbrev", DbType.AnsiString);
 
             if (!qm.GetBooleanDataByID("IsExclude"))
-                qm.AddSQLCondition(RightType.CostAccount, QueryManager.ID_USER, "A.CostAccountNo", DbType.AnsiString);
+                qm.AddSQLCondition(Right.RightType.CostAccount, QueryManager.ID_USER, "A.CostAccountNo", DbType.AnsiString);
 
             return qm;
         }
@@ -302,7 +301,7 @@ namespace Torvoza.Eip.DAL.Controls
                 sb.AppendFormat("UPDATE A SET Status = 1, Name = B.Abbrev\r");
                 sb.AppendFormat("FROM [{0}] A INNER JOIN CostAccount B ON A.ID = B.CostAccountNo\r", tmpTableName);
 
-                if (!Right.Right.ExistsAllRight(RightType.CostAccount, userNo)) //无全部权限时，只检查有权限的成本科目
+                if (!Right.ExistsAllRight(Right.RightType.CostAccount, userNo)) //无全部权限时，只检查有权限的成本科目
                 {
                     sb.AppendLine("WHERE EXISTS (SELECT 1 FROM RightCostAccount WHERE UserNo = @UserNo AND CostAccountNo = B.CostAccountNo)");
                 }

@@ -9,7 +9,6 @@ using Torvoza.Core;
 using Torvoza.Common;
 using Torvoza.Common.Dal;
 using Regent.Commons;
-using Torvoza.Eip.DAL.Right;
 
 namespace Torvoza.Eip.DAL.Controls
 {
@@ -69,13 +68,13 @@ namespace Torvoza.Eip.DAL.Controls
                     if (qm.GetDataByID("IsEditRight") == "1")
                     {
                         
-                        sql.AppendLine(Right.Right.GetRightSQL(Right.Right.RightType.Edit, userNo, "C.Customer_ID"));
+                        sql.AppendLine(Right.GetRightSQL(Right.RightType.Edit, userNo, "C.Customer_ID"));
                     }
                     else 
                     {
                         if(string.IsNullOrWhiteSpace(qm.GetDataByID("PosShopID")) && string.IsNullOrWhiteSpace(qm.GetDataByID("PosUserID")))
                         {
-                        sql.AppendLine(Right.Right.GetRightSQL(Right.Right.RightType.Read, userNo, "C.Customer_ID"));
+                        sql.AppendLine(Right.GetRightSQL(Right.RightType.Read, userNo, "C.Customer_ID"));
                         }                                     
                     }
 
@@ -178,7 +177,7 @@ namespace Torvoza.Eip.DAL.Controls
             string rightSql = string.Empty;
 
             if (qm != null && !isNotControlRight)
-                rightSql = Right.Right.GetRightSQL(Right.Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID");
+                rightSql = Right.GetRightSQL(Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID");
 
             // 参数检查
             // 1.QueryManager为空 ; 2.不包含禁用客户(客户通用界面不传ShutOut); 3.用条件定义传进来的禁用参数为null; 4.外部传进emptyReturnAllData参数为true
@@ -284,13 +283,13 @@ namespace Torvoza.Eip.DAL.Controls
                         sql.AppendLine("WHERE NOT EXISTS (" + findSql + " AND A.Customer_ID = C.Customer_ID)");                        
                         if (qm.GetDataByID("IsEditRight") == "1")
                         {
-                            sql.AppendLine(Right.Right.GetRightSQL(Right.Right.RightType.Edit, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
+                            sql.AppendLine(Right.GetRightSQL(Right.RightType.Edit, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
                         }
                         else
                         {
                             if (string.IsNullOrWhiteSpace(qm.GetDataByID("PosShopID")) && string.IsNullOrWhiteSpace(qm.GetDataByID("PosUserID")))
                             {
-                                sql.AppendLine(Right.Right.GetRightSQL(Right.Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
+                                sql.AppendLine(Right.GetRightSQL(Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
                             }
                         }
                         if (qm.GetDataByID("IsAccountCustomer") == "1")
@@ -333,13 +332,13 @@ namespace Torvoza.Eip.DAL.Controls
                         
                         if (qm.GetDataByID("IsEditRight") == "1")
                         {
-                            sql.AppendLine(Right.Right.GetRightSQL(Right.Right.RightType.Edit, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
+                            sql.AppendLine(Right.GetRightSQL(Right.RightType.Edit, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
                         }
                         else
                         {
                             if (string.IsNullOrWhiteSpace(qm.GetDataByID("PosShopID")) && string.IsNullOrWhiteSpace(qm.GetDataByID("PosUserID")))
                             {
-                                sql.AppendLine(Right.Right.GetRightSQL(Right.Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
+                                sql.AppendLine(Right.GetRightSQL(Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID"));
                             }
                         }
                         if(qm.GetDataByID("IsAccountCustomer")=="1")
@@ -620,11 +619,11 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 //是否是权限编辑：是
                 if (qm.GetDataByID("IsEditRight") == "1")
-                    qm.AddSQLCondition(Right.Right.RightType.Edit, QueryManager.ID_USER, "A.Customer_ID", DbType.AnsiString);
+                    qm.AddSQLCondition(Right.RightType.Edit, QueryManager.ID_USER, "A.Customer_ID", DbType.AnsiString);
                 else  //否则
                 {
                     if(string.IsNullOrWhiteSpace(qm.GetDataByID("PosShopID")) && string.IsNullOrWhiteSpace(qm.GetDataByID("PosUserID")))
-                    qm.AddSQLCondition(Right.Right.RightType.Read, QueryManager.ID_USER, "A.Customer_ID", DbType.AnsiString);
+                    qm.AddSQLCondition(Right.RightType.Read, QueryManager.ID_USER, "A.Customer_ID", DbType.AnsiString);
                 }
             }
 
@@ -762,14 +761,14 @@ namespace Torvoza.Eip.DAL.Controls
                 sql.AppendFormat("FROM [{0}] A INNER JOIN Customer B ON A.ID = B.Customer_ID\r", tmpTable);
                 if (hasEditRight)
                 {
-                    if (!Right.Right.ExistsAllRight(Right.Right.RightType.Read, userNo))
+                    if (!Right.ExistsAllRight(Right.RightType.Read, userNo))
                     {
                         sql.AppendLine("WHERE EXISTS (SELECT 1 FROM RightCust WHERE UserNo = @UserNo AND Customer_ID = B.Customer_ID)");
                     }
                 }
                 if (hasReadOnly)
                 {
-                    if (!Right.Right.ExistsAllRight(Right.Right.RightType.Edit, userNo))
+                    if (!Right.ExistsAllRight(Right.RightType.Edit, userNo))
                     {
                         sql.AppendLine("WHERE EXISTS (SELECT 1 FROM RightCustEdit WHERE UserNo = @UserNo AND Customer_ID = B.Customer_ID)");
                     }

@@ -5,7 +5,6 @@ using System.Text;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Torvoza.Core;
 using Torvoza.Common;
-using Torvoza.Eip.DAL.Right;
 
 namespace Torvoza.Eip.DAL.Controls
 {
@@ -63,7 +62,7 @@ namespace Torvoza.Eip.DAL.Controls
                     sql.AppendLine(findSql);
                     sql.AppendLine("  AND Goods_No = G.Goods_No)");
 
-                    sql.AppendLine(Right.Right.GetRightSQL(RightType.Brand, rightUserNo, "G.Brand"));
+                    sql.AppendLine(Right.GetRightSQL(Right.RightType.Brand, rightUserNo, "G.Brand"));
 
                     findSql = sql.ToString();
                 }
@@ -121,7 +120,7 @@ namespace Torvoza.Eip.DAL.Controls
             if (qm != null)
             {
                 // When there are no conditions, qm stays null and no right clause is built.
-                rightCondition = Right.Right.GetRightSQL(RightType.Brand, qm.GetDataByID(QueryManager.ID_USER), "G.Brand");
+                rightCondition = Right.GetRightSQL(Right.RightType.Brand, qm.GetDataByID(QueryManager.ID_USER), "G.Brand");
             }
 
             // Returns "" when there is no goods condition table at all. It also returns "" when a
@@ -225,7 +224,7 @@ namespace Torvoza.Eip.DAL.Controls
                         sql.AppendLine("FROM Goods G");
                         sql.AppendLine("WHERE NOT EXISTS (" + selectSql + " AND Goods_No = G.Goods_No)");
 
-                        sql.AppendLine(Right.Right.GetRightSQL(RightType.Brand, rightUserNo, "G.Brand"));
+                        sql.AppendLine(Right.GetRightSQL(Right.RightType.Brand, rightUserNo, "G.Brand"));
 
                         sql.AppendLine("ORDER BY Goods_No");
                         selectSql = sql.ToString();
@@ -248,7 +247,7 @@ namespace Torvoza.Eip.DAL.Controls
                         sql.AppendLine("          AND Goods_No = G.Goods_No)");
 
 
-                        sql.AppendLine(Right.Right.GetRightSQL(RightType.Brand, rightUserNo, "G.Brand"));
+                        sql.AppendLine(Right.GetRightSQL(Right.RightType.Brand, rightUserNo, "G.Brand"));
                     }
                     else
                     {
@@ -436,7 +435,7 @@ namespace Torvoza.Eip.DAL.Controls
             // without that right would count as "not matching" and appear in the excluded result;
             // the outer query applies the right instead.
             if (!qm.GetBooleanDataByID("IsExclude"))
-                qm.AddSQLCondition(RightType.Brand, QueryManager.ID_USER, "A.Brand", DbType.AnsiString);
+                qm.AddSQLCondition(Right.RightType.Brand, QueryManager.ID_USER, "A.Brand", DbType.AnsiString);
 
             return qm;
         }
@@ -476,7 +475,7 @@ namespace Torvoza.Eip.DAL.Controls
 
             // Users with the full brand right see every brand. Others see only brands listed for
             // them in RightBrand.
-            if (Right.Right.ExistsAllRight(RightType.Brand, userNo))
+            if (Right.ExistsAllRight(Right.RightType.Brand, userNo))
             {
                 sql.AppendLine("SELECT Brand FROM DictBrand ORDER BY Brand");
             }
@@ -635,7 +634,7 @@ namespace Torvoza.Eip.DAL.Controls
                     data.Tables[0].Columns.Add("Status", typeof(int));
                 }
 
-                string tempTable = Torvoza.Common.Dal.SqlBulk.DataTableToSqlTmpTable(db, conn, data.Tables[0]);
+                string tempTable = DatabaseService.DataTableToSqlTmpTable(db, conn, data.Tables[0]);
                 //存在性标素标志
                 StringBuilder sql = new StringBuilder();
                 sql.Clear();
@@ -644,7 +643,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 // Without the full brand right, only codes of permitted brands are marked, so
                 // products of other brands look the same as unknown codes.
-                if (!Right.Right.ExistsAllRight(RightType.Brand, userNo))
+                if (!Right.ExistsAllRight(Right.RightType.Brand, userNo))
                 {
                     sql.AppendLine("WHERE EXISTS (SELECT 1 FROM RightBrand WHERE UserNo = @UserNo AND Brand = B.Brand)");
                 }

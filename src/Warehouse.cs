@@ -1,7 +1,6 @@
 using Microsoft.Practices.EnterpriseLibrary.Data;
 using Regent.Commons;
 using Torvoza.Common;
-using Torvoza.Common.Query;
 using Torvoza.Core;
 using System;
 using System.Collections.Generic;
