@@ -157,8 +157,8 @@ namespace Torvoza.Eip.DAL.Controls
                     {
                         sb.Clear();
                         sb.AppendLine("SELECT BuisnessManID, Name");
-                        sb.AppendLine("FROM BuisnessMan A");
-                        sb.AppendLine("WHERE NOT EXISTS (" + selectBusinessMan + " AND BuisnessManID = A.BuisnessManID)");
+                        sb.AppendLine("FROM BuisnessMan S");
+                        sb.AppendLine("WHERE NOT EXISTS (" + selectBusinessMan + " AND BuisnessManID = S.BuisnessManID)");
                         sb.AppendLine("ORDER BY BuisnessManID");
 
                         selectBusinessMan = sb.ToString();
@@ -174,11 +174,11 @@ namespace Torvoza.Eip.DAL.Controls
                     if (isExclude)
                     {
                         sb.AppendLine("      SELECT BuisnessManID, Name, ROW_NUMBER() OVER (ORDER BY BuisnessManID) AS RowNumber");
-                        sb.AppendLine("      FROM BuisnessMan A");
+                        sb.AppendLine("      FROM BuisnessMan S");
                         // Numbering is applied on the outer table here, so the inner condition
                         // query is built without RowNumber.
                         sb.AppendLine("      WHERE NOT EXISTS (" + GetFindSQL(dsFindCondition, db, conn, ref dbCommand, false, qm));
-                        sb.AppendLine("          AND BuisnessManID = A.BuisnessManID)");
+                        sb.AppendLine("          AND BuisnessManID = S.BuisnessManID)");
                     }
                     else
                     {

@@ -222,7 +222,7 @@ namespace Torvoza.Eip.DAL.Controls
 
             sb.AppendLine("SELECT Company_ID, Company_Abv");
             if (isPage) sb.AppendLine(" , ROW_NUMBER() OVER (ORDER BY Company_ID) AS RowNumber");
-            sb.AppendLine("FROM Company A");
+            sb.AppendLine("FROM Company B");
             sb.AppendLine("WHERE 1 = 1");
             sb.AppendLine(qm.GetConditionSQL());
 
@@ -244,11 +244,11 @@ namespace Torvoza.Eip.DAL.Controls
             if (!QueryManager.ContainsConditionTable(queryCondition, conditionTableName)) return null;
 
             QueryManager qm = new QueryManager(queryCondition, conditionTableName) { Database = db, Connection = conn };
-            qm.AddSQLCondition("Company_ID", "A.Company_ID", DbType.AnsiString);
-            qm.AddSQLCondition("Company_Abv", "A.Company_Abv", DbType.AnsiString);
+            qm.AddSQLCondition("Company_ID", "B.Company_ID", DbType.AnsiString);
+            qm.AddSQLCondition("Company_Abv", "B.Company_Abv", DbType.AnsiString);
             // For non-exclude searches the rights limit becomes part of the condition itself;
             // exclude searches add it to the outer query instead.
-            if (!qm.GetBooleanDataByID("IsExclude")) qm.AddSQLCondition(Right.RightType.Company, QueryManager.ID_USER, "A.Company_ID", DbType.AnsiString);
+            if (!qm.GetBooleanDataByID("IsExclude")) qm.AddSQLCondition(Right.RightType.Company, QueryManager.ID_USER, "B.Company_ID", DbType.AnsiString);
 
             return qm;
         }

@@ -223,7 +223,7 @@ namespace Torvoza.Eip.DAL.Controls
             if (isPage)
                 sql.AppendLine(" , ROW_NUMBER() OVER (ORDER BY CostAccountNo) AS RowNumber");
             
-            sql.AppendLine("FROM CostAccount A");
+            sql.AppendLine("FROM CostAccount B");
             
             sql.AppendLine("WHERE 1 = 1");
             sql.AppendLine(qm.GetConditionSQL());
@@ -253,11 +253,11 @@ namespace Torvoza.Eip.DAL.Controls
                 return null;
 
             QueryManager qm = new QueryManager(queryCondition, conditionTableName){ Database = db, Connection = conn };
-            qm.AddSQLCondition("CostAccountNo", "A.CostAccountNo", DbType.AnsiString);
-            qm.AddSQLCondition("Abbrev", "A.Abbrev", DbType.AnsiString);
+            qm.AddSQLCondition("CostAccountNo", "B.CostAccountNo", DbType.AnsiString);
+            qm.AddSQLCondition("Abbrev", "B.Abbrev", DbType.AnsiString);
 
             if (!qm.GetBooleanDataByID("IsExclude"))
-                qm.AddSQLCondition(Right.RightType.CostAccount, QueryManager.ID_USER, "A.CostAccountNo", DbType.AnsiString);
+                qm.AddSQLCondition(Right.RightType.CostAccount, QueryManager.ID_USER, "B.CostAccountNo", DbType.AnsiString);
 
             return qm;
         }

@@ -770,7 +770,7 @@ namespace Torvoza.Eip.DAL.Controls
                 {
                     if (!Right.ExistsAllRight(Right.RightType.Edit, userNo))
                     {
-                        sql.AppendLine("WHERE EXISTS (SELECT 1 FROM RightCustEdit WHERE UserNo = @UserNo AND Customer_ID = B.Customer_ID)");
+                        sql.AppendLine((sql.ToString().Contains("WHERE EXISTS") ? "  AND" : "WHERE") + " EXISTS (SELECT 1 FROM RightCustEdit WHERE UserNo = @UserNo AND Customer_ID = B.Customer_ID)");
                     }
                 }
 

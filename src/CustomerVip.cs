@@ -170,10 +170,8 @@ namespace Torvoza.Eip.DAL.Controls
                     sbSQL.AppendLine("FROM (");
                     if (isExclude)
                     {
-                        // In exclude mode, rows are numbered by Customer_ID while the outer query
-                        // orders by Vip, so a page contains the rows ranked by Customer_ID and is
-                        // then sorted by Vip.
-                        sbSQL.AppendLine("      SELECT C.Vip, C.Name, ROW_NUMBER() OVER (ORDER BY C.Customer_ID) AS RowNumber");
+                        // In exclude mode, rows are numbered by Vip, the order of the outer query.
+                        sbSQL.AppendLine("      SELECT C.Vip, C.Name, ROW_NUMBER() OVER (ORDER BY C.Vip) AS RowNumber");
                         sbSQL.AppendLine("      FROM CustomerVip C ");
                         sbSQL.AppendLine("      WHERE NOT EXISTS (" + GetFindSQL(dsFindCondition, db, conn, ref cmd, false, qm));
                         sbSQL.AppendLine("      AND A.Vip = C.Vip )");

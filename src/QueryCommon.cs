@@ -65,6 +65,7 @@ namespace Torvoza.Eip.DAL.Controls
                 case "customer":
                 case "warehouse":
                 case "supply":
+                case "user":
                     return GetSpecialFieldName(key);
                 default:
                     return key;
@@ -78,6 +79,8 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 case "company":
                     return "Company_ID";
+                case "groupright":
+                    return "GroupID";
                 default:
                     return key;
             }

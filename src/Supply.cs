@@ -106,7 +106,7 @@ namespace Torvoza.Eip.DAL.Controls
             // same connection.
             if (conn.State == ConnectionState.Closed) conn.Open();
 
-            QueryManager qm = GetQueryManager(queryCondition, db, conn, isNotControlRight);
+            QueryManager qm = GetQueryManager(queryCondition, conditonTableName, db, conn, isNotControlRight);
 
             string rightSQL = string.Empty;
 

@@ -516,13 +516,13 @@ namespace Torvoza.Eip.DAL.Controls
                     }
                 }
 
-                // If both the read and edit flags call for restriction, two WHERE clauses are
-                // appended one after the other.
+                // If both the read and edit flags call for restriction, the second clause joins
+                // the first with AND.
                 if (isEdit)
                 {
                     if (!Right.ExistsAllRight(Right.RightType.WarehouseModalRight, userNo))
                     {
-                        sql.AppendLine("WHERE EXISTS (SELECT 1 FROM RightWareEdit WHERE UserNo = @UserNo AND Warehouse_No = B.Warehouse_No)");
+                        sql.AppendLine((sql.ToString().Contains("WHERE EXISTS") ? "  AND" : "WHERE") + " EXISTS (SELECT 1 FROM RightWareEdit WHERE UserNo = @UserNo AND Warehouse_No = B.Warehouse_No)");
                     }
                 }
 

@@ -19,7 +19,8 @@ namespace SqlServerStandIn
 
         public SqlServerConnection(string connectionString)
         {
-            Inner = new SqliteConnection(connectionString);
+            // Not pooled: as on SQL Server, a closed connection's temp tables are gone.
+            Inner = new SqliteConnection(new SqliteConnectionStringBuilder(connectionString) { Pooling = false }.ToString());
         }
 
         public override string ConnectionString { get => Inner.ConnectionString; set => Inner.ConnectionString = value; }
