@@ -161,7 +161,7 @@ namespace SqlServerStandIn
                 else if (name == "DATEPART")
                 {
                     // DatePart(year|month, d) is a number: CAST(strftime('%Y'|'%m', d) AS INTEGER)
-                    string part = node.Parameters[0] is ColumnReferenceExpression column ? column.MultiPartIdentifier.Identifiers[0].Value.ToLowerInvariant() : "";
+                    string part = node.Parameters[0] is IdentifierLiteral literal ? literal.Value.ToLowerInvariant() : "";
                     if (part != "year" && part != "month")
                         throw new NotSupportedException("DatePart(" + part + ") is not supported by the stand-in.");
                     text[node.FunctionName.FirstTokenIndex] = "CAST(strftime";
