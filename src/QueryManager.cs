@@ -77,9 +77,10 @@ namespace Torvoza.Common
             return conditionTableName.StartsWith("__") ? conditionTableName.ToLower() : "__" + conditionTableName.ToLower() + "__";
         }
 
-        private DataRow FindRow(string id)
+        private DataRow FindRow(string id, params int[] conditionTypes)
         {
-            return conditionTable.Rows.Cast<DataRow>().FirstOrDefault(r => string.Equals(Convert.ToString(r["ID"]), id, StringComparison.OrdinalIgnoreCase));
+            return conditionTable.Rows.Cast<DataRow>().FirstOrDefault(r => string.Equals(Convert.ToString(r["ID"]), id, StringComparison.OrdinalIgnoreCase)
+                && (conditionTypes.Length == 0 || conditionTypes.Contains(Convert.ToInt32(r["ConditionType"]))));
         }
 
         /// <summary>
@@ -150,7 +151,8 @@ namespace Torvoza.Common
                     continue;
                 }
 
-                DataRow row = FindRow(condition.ID);
+                // 用户行(条件类型 0)与同名的过滤条件(如 User 的 UserNo)分开
+                DataRow row = FindRow(condition.ID, 1, 4);
                 List<string> values = row == null ? null : Values(row);
                 if (values == null)
                     continue;
@@ -181,19 +183,13 @@ namespace Torvoza.Common
             }
         }
 
-        // 条件类型 1: Data 一个值; 4: 子表 "条件表$id$" 第一列的多个值; 其他类型不是过滤条件
+        // 条件类型 1: Data 一个值; 4: 子表 "条件表$id$" 第一列的多个值
         private List<string> Values(DataRow row)
         {
-            switch (Convert.ToInt32(row["ConditionType"]))
-            {
-                case 1:
-                    return new List<string> { Convert.ToString(row["Data"]) };
-                case 4:
-                    DataTable list = QueryCondition.Tables[conditionTable.TableName + "$" + Convert.ToString(row["ID"]).ToLower() + "$"];
-                    return list == null ? null : list.Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0])).ToList();
-                default:
-                    return null;
-            }
+            if (Convert.ToInt32(row["ConditionType"]) == 1)
+                return new List<string> { Convert.ToString(row["Data"]) };
+            DataTable list = QueryCondition.Tables[conditionTable.TableName + "$" + Convert.ToString(row["ID"]).ToLower() + "$"];
+            return list == null ? null : list.Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0])).ToList();
         }
     }
 }

@@ -98,16 +98,6 @@ namespace Torvoza.Tests
             Assert.Equal("Item1", Customer.GetDictData("boss").Result.Tables["Item"].Rows[0][0]);
         }
 
-        private static DataSet Flags(DataSet data, string isControlRight, string isEditRight)
-        {
-            DataTable flag = data.Tables.Add("Flag");
-            flag.Columns.Add("Key");
-            flag.Columns.Add("Data");
-            flag.Rows.Add("IsControlRight", isControlRight);
-            flag.Rows.Add("isEditRight", isEditRight);
-            return data;
-        }
-
         [Fact]
         public void Import_check_marks_known_ids_the_user_may_see_under_its_flags()
         {

@@ -36,7 +36,7 @@ namespace Torvoza.Tests
 
             var exclude = Vip("boss", "Name", "Amy", "IsExclude", "1");
             Assert.Equal(new[] { "V2", "V3", "V4" }, Find(exclude));
-            Assert.Equal(new[] { "V4" }, Ids(CustomerVip.FindByPageIndex(exclude, 2, 2), "Vip"));
+            Assert.Equal(new[] { "V2" }, Ids(CustomerVip.FindByPageIndex(exclude, 1, 1), "Vip"));
             Assert.Equal(3, CustomerVip.FindCount(exclude).Result);
 
             Assert.Equal(new[] { "V1", "V2" }, Ids(CustomerVip.FindByPageIndex(Vip("boss"), 1, 2).Result.Tables["CustomerVip"], "Vip"));

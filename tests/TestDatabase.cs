@@ -117,6 +117,19 @@ namespace Torvoza.Tests
         }
 
         /// <summary>
+        /// Adds the rights flags of an import (table Flag, columns Key and Data).
+        /// </summary>
+        public static DataSet Flags(DataSet data, string isControlRight, string isEditRight)
+        {
+            DataTable flag = data.Tables.Add("Flag");
+            flag.Columns.Add("Key");
+            flag.Columns.Add("Data");
+            flag.Rows.Add("IsControlRight", isControlRight);
+            flag.Rows.Add("isEditRight", isEditRight);
+            return data;
+        }
+
+        /// <summary>
         /// Status of each imported ID after an import check: "1" or "".
         /// </summary>
         public static Dictionary<string, string> Status(ResultDataSet result)
