@@ -22,10 +22,7 @@ namespace Torvoza.Core
         /// </summary>
         public static Database NewDatabase()
         {
-            string connectionString = Environment.GetEnvironmentVariable(CONNECTION_SETTING);
-            if (string.IsNullOrWhiteSpace(connectionString))
-                throw new InvalidOperationException("The environment variable " + CONNECTION_SETTING + " holds no connection string.");
-            return new Database(connectionString);
+            return new Database(Environment.GetEnvironmentVariable(CONNECTION_SETTING));
         }
 
         /// <summary>
