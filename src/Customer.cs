@@ -177,7 +177,7 @@ namespace Torvoza.Eip.DAL.Controls
             string rightSql = string.Empty;
 
             if (qm != null && !isNotControlRight)
-                rightSql = Right.GetRightSQL(Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID");
+                rightSql = Right.GetRightSQL(qm.GetDataByID("IsEditRight") == "1" ? Right.RightType.Edit : Right.RightType.Read, qm.GetDataByID(QueryManager.ID_USER), "C.Customer_ID");
 
             // 参数检查
             // 1.QueryManager为空 ; 2.不包含禁用客户(客户通用界面不传ShutOut); 3.用条件定义传进来的禁用参数为null; 4.外部传进emptyReturnAllData参数为true

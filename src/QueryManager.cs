@@ -65,6 +65,11 @@ namespace Torvoza.Common
         public DataSet QueryCondition { get; private set; }
 
         /// <summary>
+        /// 条件表名(小写, 带 __ 前后缀)
+        /// </summary>
+        public string ConditionTableName => conditionTable.TableName;
+
+        /// <summary>
         /// 条件集中是否有该条件表
         /// </summary>
         public static bool ContainsConditionTable(DataSet queryCondition, string conditionTableName)

@@ -254,7 +254,7 @@ namespace Torvoza.Eip.DAL.Controls
             if (string.IsNullOrWhiteSpace(sUser))
             {
                 //权限检查(
-                QueryManager queryManager = GetQueryManager(queryCondition, db, conn);
+                QueryManager queryManager = GetQueryManager(queryCondition, qm.ConditionTableName, db, conn);
                 sUser = queryManager.GetDataByID("UserNo");
             }
             //部门部
@@ -309,14 +309,8 @@ namespace Torvoza.Eip.DAL.Controls
                 // A multi-value group choice arrives as its own condition table; the single-value
                 // form is turned into a one-column table below, so both can be matched the same
                 // way.
-                var table = qm.QueryCondition.Tables[QueryManager.CONDITION_TABLENAME_USER + "$groupright$"];
-                if (table != null)
-                {
-                    //判断条件条件中是否存在查询无集团的条件
-                    var dt = table.Select("GroupID=' [空] '");
-                    if (dt != null && dt.Length > 0) isExistsNotGroupGrandTotal = true;
-                }
-                else
+                var table = qm.QueryCondition.Tables[qm.ConditionTableName + "$groupright$"];
+                if (table == null)
                 {
                     table = new DataTable();
                     table.Columns.Add("GroupID", typeof(string));
@@ -329,6 +323,9 @@ namespace Torvoza.Eip.DAL.Controls
                     }
                     table.AcceptChanges();
                 }
+                //判断条件条件中是否存在查询无集团的条件
+                var dt = table.Select("GroupID=' [空] '");
+                if (dt != null && dt.Length > 0) isExistsNotGroupGrandTotal = true;
                 // The group IDs are sent to the server as a temporary table, so the IN subquery
                 // can use a variable number of values.
                 string groupTable = DatabaseService.DataTableToSqlTmpTable(db, conn, table);

@@ -113,7 +113,7 @@ namespace Torvoza.Eip.DAL.Controls
 
             QueryManager qm = GetQueryManager(queryCondition, conditonTableName, db, conn, isNotControlRight);
             string rightSql = string.Empty;
-            if (qm != null && !isNotControlRight) rightSql = Right.GetRightSQL(Right.RightType.WarehouseReadRight, qm.GetDataByID(QueryManager.ID_USER), "C.Warehouse_No");
+            if (qm != null && !isNotControlRight) rightSql = Right.GetRightSQL(qm.GetDataByID("IsEditRight") == "1" ? Right.RightType.WarehouseModalRight : Right.RightType.WarehouseReadRight, qm.GetDataByID(QueryManager.ID_USER), "C.Warehouse_No");
 
             // An empty name is returned instead of a table when no condition table exists, or when
             // the conditions hold nothing beyond the archived flag (with no value) and the user,

@@ -69,6 +69,9 @@ namespace Torvoza.Tests
             var clerk = Condition("customer", "customer", "clerk", "Region", "N", "Region", "S");
             Assert.Equal(new[] { "C01", "C02" }, Ids(t.Read(conn, Customer.GetCustomerTable(t.Db, conn, clerk)), "Customer_ID"));
             Assert.Equal(new[] { "C01", "C02", "C04" }, Ids(t.Read(conn, Customer.GetCustomerTableCustomRight(t.Db, conn, clerk, false, true)), "Customer_ID"));
+            // Exclude with IsEditRight "1": edit rights, as in Find
+            var editable = Condition("customer", "customer", "clerk", "Region", "N", "IsExclude", "1", "IsEditRight", "1");
+            Assert.Equal(new[] { "C02" }, Ids(t.Read(conn, Customer.GetCustomerTable(t.Db, conn, editable)), "Customer_ID"));
             Assert.Equal("", Customer.GetCustomerTable(t.Db, conn, Condition("supply", "supply", "clerk")));
         }
 

@@ -44,6 +44,7 @@ namespace Torvoza.Tests
             Assert.Equal(new[] { "U1", "U3" }, Find("GroupRight", "G1"));
             Assert.Equal(new[] { "U1", "U2", "U3" }, Find("GroupRight", "G1", "GroupRight", "G2"));
             Assert.Equal(new[] { "U2", "U4" }, Find("GroupRight", "G2", "GroupRight", "[空]"));
+            Assert.Equal(new[] { "U4" }, Find("GroupRight", "[空]"));
             Assert.Equal(new[] { "U3" }, Find("ShutOut", "是"));
             Assert.Equal(new[] { "U2", "U3", "U4" }, Find("IsAdmin", "否"));
         }
@@ -55,6 +56,9 @@ namespace Torvoza.Tests
             using DbConnection conn = t.Db.CreateConnection();
             Assert.Equal(new[] { "U2" }, Ids(t.Read(conn, User.GetUserTable(t.Db, conn, Condition("user", "user", "U1", "UserName", "Bob"))), "UserNo"));
             Assert.Equal("", User.GetUserTable(t.Db, conn, Condition("customer", "customer", "U1")));
+            // An own condition table name: its group list, and no user number
+            Assert.Equal(new[] { "U1", "U2", "U3" }, Ids(t.Read(conn, User.GetUserTable(t.Db, conn, Condition("maker", "user", "U1", "GroupRight", "G1", "GroupRight", "G2"), "maker")), "UserNo"));
+            Assert.Equal(new[] { "U2" }, Ids(t.Read(conn, User.GetUserTable(t.Db, conn, Condition("maker", "user", "", "UserName", "Bob"), "maker")), "UserNo"));
         }
 
         [Fact]

@@ -44,6 +44,9 @@ namespace Torvoza.Tests
             var south = Condition("warehouse", "warehouse", "clerk", "Region", "S");
             Assert.Equal(new[] { "W4", "W5" }, Ids(t.Read(conn, Warehouse.GetWarehouseTable(t.Db, conn, south)), "Warehouse_No"));
             Assert.Equal(new[] { "W2", "W4", "W5" }, Ids(t.Read(conn, Warehouse.GetWarehouseTableCustomRight(t.Db, conn, south, false, true)), "Warehouse_No"));
+            // Exclude with IsEditRight "1": edit rights, as in Find
+            var editable = Condition("warehouse", "warehouse", "clerk", "Region", "N", "IsExclude", "1", "IsEditRight", "1");
+            Assert.Equal(new[] { "W4" }, Ids(t.Read(conn, Warehouse.GetWarehouseTable(t.Db, conn, editable)), "Warehouse_No"));
             Assert.Equal("", Warehouse.GetWarehouseTable(t.Db, conn, Condition("customer", "customer", "clerk")));
         }
 
