@@ -37,6 +37,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 StringBuilder sb = new StringBuilder();
 
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_BUSINESSMAN);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
                 string selectBusinessMan = GetFindSQL(queryCondition, db, conn, ref dbCommand, false, qm);
 
@@ -141,6 +142,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 StringBuilder sb = new StringBuilder();
 
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_BUSINESSMAN);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
 
                 string selectBusinessMan;
@@ -263,8 +265,8 @@ namespace Torvoza.Eip.DAL.Controls
         }
 
         /// <summary>
-        /// Returns null when the condition set lacks the named table; callers that use qm without a
-        /// check will then throw.
+        /// Returns null when the condition set lacks the named table; the searches add an empty one
+        /// first, so only the temp table sees null.
         /// </summary>
         private static QueryManager GetQueryManager(DataSet queryCondition, string conditionTableName, Database db, DbConnection conn)
         {

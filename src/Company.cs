@@ -34,6 +34,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 StringBuilder sb = new StringBuilder();
 
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_COMPANY);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
                 string selectCompany = GetFindSQL(queryCondition, db, conn, ref dbCommand, false, qm);
                 // The user number comes from the condition set and drives the rights filter.
@@ -143,6 +144,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 StringBuilder sb = new StringBuilder();
 
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_COMPANY);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
 
                 string strTransporter;

@@ -33,6 +33,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 StringBuilder sql = new StringBuilder();
 
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_COSTACCOUNT);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
                 string strSQL = GetFindSQL(queryCondition, db, conn, out cmd, false, qm);
 
@@ -139,6 +140,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 StringBuilder sql = new StringBuilder();
 
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_COSTACCOUNT);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
                 string strSQL;
 

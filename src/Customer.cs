@@ -51,6 +51,7 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 conn.Open();
                 StringBuilder sql = new StringBuilder();
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_CUSTOMER);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
 
                 string findSql = GetFindSQL(queryCondition, db, conn, out cmd, false, qm);
@@ -268,6 +269,7 @@ namespace Torvoza.Eip.DAL.Controls
                 conn.Open();
    
                 StringBuilder sql = new StringBuilder();
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_CUSTOMER);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
                                 
                 
@@ -610,7 +612,7 @@ namespace Torvoza.Eip.DAL.Controls
             qm.AddSQLCondition("Item", "A.[Item]", DbType.AnsiString);
 
             // 客户自定义字断过滤条件
-            int defcount = ConvertService.ConvertToInt(Commons.getCustomerDefinitionCount(QueryManager.ID_USER));
+            int defcount = ConvertService.ConvertToInt(Commons.getCustomerDefinitionCount(qm.GetDataByID(QueryManager.ID_USER)));
             for (int i = 1; i <= defcount; i++)
                 qm.AddSQLCondition(string.Format("Definition{0}", i), string.Format("A.Definition{0}", i), DbType.AnsiString);
 

@@ -38,6 +38,7 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 conn.Open();
                 StringBuilder sbSQL = new StringBuilder();
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_VIP);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
                 string sSQL = GetFindSQL(queryCondition, db, conn, ref cmd, false, qm);
                 // In exclude mode the count covers the members in CustomerVip that the filters do
@@ -144,6 +145,7 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 conn.Open();
                 StringBuilder sbSQL = new StringBuilder();
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_VIP);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
 
                 string sSQL;
@@ -369,8 +371,8 @@ namespace Torvoza.Eip.DAL.Controls
         /// <returns></returns>
         private static QueryManager GetQueryManager(DataSet queryCondition, string conditionTableName, Database db, DbConnection conn)
         {
-            // Returns null when the condition table is missing. Callers other than GetVipTable do
-            // not check for null.
+            // Returns null when the condition table is missing. The searches add an empty one first,
+            // so only GetVipTable sees null.
             if (!QueryManager.ContainsConditionTable(queryCondition, conditionTableName)) return null;
 
             QueryManager qm = new QueryManager(queryCondition, conditionTableName);

@@ -43,6 +43,7 @@ namespace Torvoza.Eip.DAL.Controls
                 conn.Open();
 
                 StringBuilder sql = new StringBuilder();
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_GOODS);
                 QueryManager findMgr = GetQueryManager(queryCondition, db, conn);
 
                 // GetFindSQL assigns cmd through ref and attaches the condition parameters to it,
@@ -203,6 +204,7 @@ namespace Torvoza.Eip.DAL.Controls
                 conn.Open();
 
                 StringBuilder sql = new StringBuilder();
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_GOODS);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
                 string selectSql;
 
@@ -421,7 +423,7 @@ namespace Torvoza.Eip.DAL.Controls
 
             // The number of DefinitionN fields is read per user. This count must match what the
             // condition table may contain.
-            int definitionCount = ConvertService.ConvertToInt(Common.Dal.Commons.getGoodsDefinitionCount(QueryManager.ID_USER));
+            int definitionCount = ConvertService.ConvertToInt(Common.Dal.Commons.getGoodsDefinitionCount(qm.GetDataByID(QueryManager.ID_USER)));
             for (int i = 1; i <= definitionCount; i++)
                 qm.AddSQLCondition(String.Format("Definition{0}", i), String.Format("A.Definition{0}", i), DbType.AnsiString);
 

@@ -60,7 +60,7 @@ namespace Torvoza.Eip.DAL.Controls
 
         private static string GetFieldName(string type, string key)
         {
-            switch (type)
+            switch (type.ToLower())
             {
                 case "customer":
                 case "warehouse":

@@ -77,6 +77,22 @@ namespace Torvoza.Common
             return queryCondition != null && queryCondition.Tables.Contains(TableName(conditionTableName));
         }
 
+        /// <summary>
+        /// 条件集中有该条件表时为条件集本身, 否则为加了空条件表(无条件、无用户)的副本
+        /// </summary>
+        public static DataSet WithConditionTable(DataSet queryCondition, string conditionTableName)
+        {
+            if (ContainsConditionTable(queryCondition, conditionTableName))
+                return queryCondition;
+            DataSet ds = queryCondition == null ? new DataSet() : queryCondition.Copy();
+            DataTable table = ds.Tables.Add(TableName(conditionTableName));
+            table.Columns.Add("ID", typeof(string));
+            table.Columns.Add("Caption", typeof(string));
+            table.Columns.Add("Data", typeof(string));
+            table.Columns.Add("ConditionType", typeof(int));
+            return ds;
+        }
+
         private static string TableName(string conditionTableName)
         {
             return conditionTableName.StartsWith("__") ? conditionTableName.ToLower() : "__" + conditionTableName.ToLower() + "__";

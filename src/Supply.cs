@@ -39,6 +39,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 var sb = new StringBuilder();
 
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_SUPPLY);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
 
                 // GetFindSQL assigns cmd and binds the condition parameters. The command text is
@@ -221,6 +222,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 var sb = new StringBuilder();
 
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_SUPPLY);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
                 string strSql;
                 bool isExclude = qm.GetBooleanDataByID("IsExclude");

@@ -38,6 +38,7 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 conn.Open();
                 StringBuilder sbSQL = new StringBuilder();
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_USER);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
                 string sSQL = GetFindSQL(queryCondition, db, conn, ref cmd, false, qm);
                 // In exclude mode the count covers the accounts in [Right] that the filters do not
@@ -154,6 +155,7 @@ namespace Torvoza.Eip.DAL.Controls
             {
                 conn.Open();
                 StringBuilder sbSQL = new StringBuilder();
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_USER);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
 
                 string sSQL;
@@ -400,8 +402,8 @@ namespace Torvoza.Eip.DAL.Controls
         /// <returns></returns>
         private static QueryManager GetQueryManager(DataSet queryCondition, string conditionTableName, Database db, DbConnection conn)
         {
-            // Returns null when the condition set has no table with this name. The public methods
-            // that take a query manager from here call it without checking for null.
+            // Returns null when the condition set has no table with this name. The searches add an
+            // empty one first, so only GetUserTable sees null.
             if (!QueryManager.ContainsConditionTable(queryCondition, conditionTableName)) return null;
 
             QueryManager qm = new QueryManager(queryCondition, conditionTableName);

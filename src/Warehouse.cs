@@ -28,6 +28,7 @@ namespace Torvoza.Eip.DAL.Controls
                 conn.Open();
                 StringBuilder sb = new StringBuilder();
 
+                queryCondition = QueryManager.WithConditionTable(queryCondition, QueryManager.CONDITION_TABLENAME_WAREHOUSE);
                 QueryManager qm = GetQueryManager(queryCondition, db, conn);
 
                 string sql = GetFindSQL(queryCondition, db, conn, ref cmd, false, qm);
@@ -220,6 +221,7 @@ namespace Torvoza.Eip.DAL.Controls
                 conn.Open();
                 StringBuilder sb = new StringBuilder();
 
+                dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_WAREHOUSE);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
 
                 string sql;

@@ -34,6 +34,10 @@ namespace Torvoza.Tests
             var all = Condition("user", "user", "U1");
             Assert.Equal(new[] { "U1", "U2" }, Ids(User.FindByPageIndex(all, 1, 2).Result.Tables["User"], "UserNo"));
             Assert.Equal(4, User.FindCount(all).Result);
+
+            // No user condition table: read as an empty one
+            Assert.Equal(new[] { "U1", "U2", "U3", "U4" }, Ids(User.Find(new System.Data.DataSet()), "UserNo"));
+            Assert.Equal(4, User.FindCount(new System.Data.DataSet()).Result);
         }
 
         [Fact]
