@@ -147,25 +147,25 @@ namespace Torvoza.Eip.DAL.Controls
                 dsFindCondition = QueryManager.WithConditionTable(dsFindCondition, QueryManager.CONDITION_TABLENAME_COMPANY);
                 QueryManager qm = GetQueryManager(dsFindCondition, db, conn);
 
-                string strTransporter;
+                string selectCompany;
 
                 bool isExclude = qm.GetBooleanDataByID("IsExclude");
                 string strRightUserNo = qm.GetDataByID(QueryManager.ID_USER);
 
                 if (pageIndex == 0)
                 {
-                    strTransporter = GetFindSQL(dsFindCondition, db, conn, ref dbCommand, false, qm);
+                    selectCompany = GetFindSQL(dsFindCondition, db, conn, ref dbCommand, false, qm);
 
                     if (isExclude)
                     {
                         sb.Clear();
                         sb.AppendLine("SELECT Company_ID, Company_Abv");
                         sb.AppendLine("FROM Company A");
-                        sb.AppendLine("WHERE NOT EXISTS (" + strTransporter + " AND Company_ID = A.Company_ID)");
+                        sb.AppendLine("WHERE NOT EXISTS (" + selectCompany + " AND Company_ID = A.Company_ID)");
                         sb.AppendLine(Right.GetRightSQL(Right.RightType.Company, strRightUserNo, "A.Company_ID"));
                         sb.AppendLine("ORDER BY Company_ID");
 
-                        strTransporter = sb.ToString();
+                        selectCompany = sb.ToString();
                     }
 
                 }
@@ -194,10 +194,10 @@ namespace Torvoza.Eip.DAL.Controls
                     sb.AppendLine("WHERE RowNumber > @PageBegin AND RowNumber <= @PageEnd");
                     sb.AppendLine("ORDER BY Company_ID");
 
-                    strTransporter = sb.ToString();
+                    selectCompany = sb.ToString();
                 }
 
-                dbCommand.CommandText = strTransporter;
+                dbCommand.CommandText = selectCompany;
 
                 db.AddInParameter(dbCommand, "PageBegin", DbType.Int32, pageSize * (pageIndex - 1));
                 db.AddInParameter(dbCommand, "PageEnd", DbType.Int32, pageSize * pageIndex);
