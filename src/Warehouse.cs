@@ -347,10 +347,9 @@ namespace Torvoza.Eip.DAL.Controls
             // archived filter.
             if (!qm.ExistsByID("Warehouse_No") || qm.ExistsByID("QueryContainID"))
             {
-                string sHave;
-                sHave = qm.GetDataByID("ShutOut");
+                string shutOut = qm.GetDataByID("ShutOut");
 
-                switch (sHave)
+                switch (shutOut)
                 {
                     case "否":
                         // A NULL ShutOut counts as not archived.
@@ -495,10 +494,10 @@ namespace Torvoza.Eip.DAL.Controls
 
                 string tableName = DatabaseService.DataTableToSqlTmpTable(db, conn, data.Tables[0]);
 
-                bool isRightFlag = true;
-                bool isEdit = false;
+                bool isControlRight = true;
+                bool isEditRight = false;
 
-                QueryCommon.GetRightFlag(data, ref isRightFlag, ref isEdit);
+                QueryCommon.GetRightFlag(data, ref isControlRight, ref isEditRight);
 
                 var sql = new StringBuilder();
 
@@ -510,7 +509,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 // The rights clause is appended only when the user lacks all-warehouse rights for
                 // that type.
-                if (isRightFlag)
+                if (isControlRight)
                 {
                     if (!Right.ExistsAllRight(Right.RightType.WarehouseReadRight, userNo))
                     {
@@ -520,7 +519,7 @@ namespace Torvoza.Eip.DAL.Controls
 
                 // If both the read and edit flags call for restriction, the second clause joins
                 // the first with AND.
-                if (isEdit)
+                if (isEditRight)
                 {
                     if (!Right.ExistsAllRight(Right.RightType.WarehouseModalRight, userNo))
                     {
