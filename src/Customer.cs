@@ -475,7 +475,7 @@ namespace Torvoza.Eip.DAL.Controls
             }
 
             // 客户分类过滤条件(客户分类唯一) 联合客户/专柜特有
-            if (!string.IsNullOrEmpty(qm.GetDataByID("groupcustomerid")))
+            if (!string.IsNullOrEmpty(qm.GetDataByID(KEY_GROUPCUSTOMERID)))
             {
                 sql.AppendLine(" AND EXISTS (SELECT 1 FROM CustomerGroup CG");
                 sql.AppendLine("             WHERE CG.Customer_ID = A.Customer_ID");
@@ -716,15 +716,15 @@ namespace Torvoza.Eip.DAL.Controls
         /// <returns>Method字典</returns>
         private static DataTable GetDataMathod()
         {
-            DataTable dataLevel = new DataTable("Mathod");
-            dataLevel.Columns.Add("Mathod", typeof(string));
-            dataLevel.Rows.Add(new object[] { "自营" });
-            dataLevel.Rows.Add(new object[] { "专柜" });
-            dataLevel.Rows.Add(new object[] { "加盟" });
-            dataLevel.Rows.Add(new object[] { "代理" });
-            dataLevel.Rows.Add(new object[] { "批发" });
+            DataTable dataMathod = new DataTable("Mathod");
+            dataMathod.Columns.Add("Mathod", typeof(string));
+            dataMathod.Rows.Add(new object[] { "自营" });
+            dataMathod.Rows.Add(new object[] { "专柜" });
+            dataMathod.Rows.Add(new object[] { "加盟" });
+            dataMathod.Rows.Add(new object[] { "代理" });
+            dataMathod.Rows.Add(new object[] { "批发" });
 
-            return dataLevel;
+            return dataMathod;
         }
 
 
@@ -753,22 +753,22 @@ namespace Torvoza.Eip.DAL.Controls
                 string tmpTable = DatabaseService.DataTableToSqlTmpTable(db, conn, data.Tables[0]);
 
                 //验证权限
-                bool hasEditRight = true, hasReadOnly = false;
-                QueryCommon.GetRightFlag(data, ref hasEditRight, ref hasReadOnly);
+                bool isControlRight = true, isEditRight = false;
+                QueryCommon.GetRightFlag(data, ref isControlRight, ref isEditRight);
 
                 //验证存在的记录，并更新状态
                 StringBuilder sql = new StringBuilder();
                 sql.Clear();
                 sql.AppendFormat("UPDATE A SET Status = 1, Name = B.Abbrev\r");
                 sql.AppendFormat("FROM [{0}] A INNER JOIN Customer B ON A.ID = B.Customer_ID\r", tmpTable);
-                if (hasEditRight)
+                if (isControlRight)
                 {
                     if (!Right.ExistsAllRight(Right.RightType.Read, userNo))
                     {
                         sql.AppendLine("WHERE EXISTS (SELECT 1 FROM RightCust WHERE UserNo = @UserNo AND Customer_ID = B.Customer_ID)");
                     }
                 }
-                if (hasReadOnly)
+                if (isEditRight)
                 {
                     if (!Right.ExistsAllRight(Right.RightType.Edit, userNo))
                     {
@@ -798,9 +798,7 @@ namespace Torvoza.Eip.DAL.Controls
         /// <returns>是为true</returns>
         public static bool IsVersion30()
         {
-            bool result = !ExistColumn("Accounting", "AccountingID");
-
-            return result;
+            return !ExistColumn("Accounting", "AccountingID");
         }
 
         /// <summary>
