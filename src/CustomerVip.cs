@@ -310,7 +310,7 @@ namespace Torvoza.Eip.DAL.Controls
                 {
                     // With no store selection, stores are limited to the branches the user may
                     // see. Without a user there is no branch limit at all.
-                    sbSQL.Append(Right.GetRightSQL(Right.RightType.Branch, sUser, "A.Customer_ID").ToString());
+                    sbSQL.Append(Right.GetRightSQL(Right.RightType.Branch, sUser, "A.Customer_ID"));
                 }
             }
             
@@ -464,19 +464,19 @@ namespace Torvoza.Eip.DAL.Controls
             result.Result.Tables[0].TableName = "VipGrade";
             result.Result.Tables[1].TableName = "Status";
             // The Sex list is built in code; its empty first row allows "no selection".
-            result.Result.Tables.Add(GetDataMathod());
+            result.Result.Tables.Add(GetDataSex());
 
             return result;
         }
 
-        private static DataTable GetDataMathod()
+        private static DataTable GetDataSex()
         {
-            DataTable dtMathod = new DataTable("Sex");
-            dtMathod.Columns.Add("Sex", typeof(string));
-            dtMathod.Rows.Add("");
-            dtMathod.Rows.Add("男");
-            dtMathod.Rows.Add("女");
-            return dtMathod;
+            DataTable dtSex = new DataTable("Sex");
+            dtSex.Columns.Add("Sex", typeof(string));
+            dtSex.Rows.Add("");
+            dtSex.Rows.Add("男");
+            dtSex.Rows.Add("女");
+            return dtSex;
         }
 
         /// <summary>
