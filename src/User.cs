@@ -307,7 +307,7 @@ namespace Torvoza.Eip.DAL.Controls
             //集团权限
             if (qm.ExistsByID("GroupRight"))
             {
-                bool isExistsNotGroupGrandTotal = false;
+                bool includesNoGroup = false;
                 // A multi-value group choice arrives as its own condition table; the single-value
                 // form is turned into a one-column table below, so both can be matched the same
                 // way.
@@ -326,15 +326,15 @@ namespace Torvoza.Eip.DAL.Controls
                     table.AcceptChanges();
                 }
                 //判断条件条件中是否存在查询无集团的条件
-                var dt = table.Select("GroupID=' [空] '");
-                if (dt != null && dt.Length > 0) isExistsNotGroupGrandTotal = true;
+                var noGroupRows = table.Select("GroupID=' [空] '");
+                if (noGroupRows != null && noGroupRows.Length > 0) includesNoGroup = true;
                 // The group IDs are sent to the server as a temporary table, so the IN subquery
                 // can use a variable number of values.
                 string groupTable = DatabaseService.DataTableToSqlTmpTable(db, conn, table);
                 sbSQL.AppendLine("  AND ( ");
 
                 sbSQL.AppendLine(string.Format("       EXISTS (SELECT 1 FROM  RightGroup WHERE UserNo = A.UserNo AND GroupID IN (SELECT GroupID FROM {0}) )", groupTable));
-                if (isExistsNotGroupGrandTotal)
+                if (includesNoGroup)
                     sbSQL.AppendLine("  OR NOT EXISTS (SELECT 1 FROM  RightGroup WHERE UserNo = A.UserNo )");
 
                 sbSQL.AppendLine("  ) ");
