@@ -612,7 +612,7 @@ namespace Torvoza.Eip.DAL.Controls
             qm.AddSQLCondition("Item", "A.[Item]", DbType.AnsiString);
 
             // 客户自定义字断过滤条件
-            int defcount = ConvertService.ConvertToInt(Commons.getCustomerDefinitionCount(qm.GetDataByID(QueryManager.ID_USER)));
+            int defcount = Commons.getCustomerDefinitionCount(qm.GetDataByID(QueryManager.ID_USER));
             for (int i = 1; i <= defcount; i++)
                 qm.AddSQLCondition(string.Format("Definition{0}", i), string.Format("A.Definition{0}", i), DbType.AnsiString);
 
@@ -642,7 +642,7 @@ namespace Torvoza.Eip.DAL.Controls
             Database db = DatabaseService.NewDatabase();
             StringBuilder sql = new StringBuilder();
 
-            int defcount = ConvertService.ConvertToInt(Commons.getCustomerDefinitionCount(userNo));
+            int defcount = Commons.getCustomerDefinitionCount(userNo);
             ResultDataSet resultSet = new ResultDataSet();
 
             sql.AppendLine("SELECT Company_ID, Company_Abv FROM Company              ORDER BY Company_ID");
@@ -684,9 +684,9 @@ namespace Torvoza.Eip.DAL.Controls
             resultSet.Result.Tables[11].TableName = "Item";
             resultSet.Result.Tables[12].TableName = "KS2_Area";
 
-            int tablecount = 12;
+            int lastFixedTable = 12;
             for (int index = 1; index <= defcount; index++)
-                resultSet.Result.Tables[tablecount + index].TableName = string.Format("Definition{0}", index);
+                resultSet.Result.Tables[lastFixedTable + index].TableName = string.Format("Definition{0}", index);
 
             resultSet.Result.Tables.Add(GetDataLevel());
             resultSet.Result.Tables.Add(GetDataMathod());

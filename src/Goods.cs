@@ -115,7 +115,7 @@ namespace Torvoza.Eip.DAL.Controls
             // connection so it stays usable by later queries on the same connection.
             if (conn.State == ConnectionState.Closed) conn.Open();
 
-            QueryManager qm = GetQueryManager(queryCondition, conditonTableName, db, conn); ;
+            QueryManager qm = GetQueryManager(queryCondition, conditonTableName, db, conn);
             string rightCondition = string.Empty;
 
             if (qm != null)
@@ -423,7 +423,7 @@ namespace Torvoza.Eip.DAL.Controls
 
             // The number of DefinitionN fields is read per user. This count must match what the
             // condition table may contain.
-            int definitionCount = ConvertService.ConvertToInt(Common.Dal.Commons.getGoodsDefinitionCount(qm.GetDataByID(QueryManager.ID_USER)));
+            int definitionCount = Common.Dal.Commons.getGoodsDefinitionCount(qm.GetDataByID(QueryManager.ID_USER));
             for (int i = 1; i <= definitionCount; i++)
                 qm.AddSQLCondition(String.Format("Definition{0}", i), String.Format("A.Definition{0}", i), DbType.AnsiString);
 
@@ -470,7 +470,7 @@ namespace Torvoza.Eip.DAL.Controls
             StringBuilder sql = new StringBuilder();
             ResultDataSet res = new ResultDataSet();
 
-            int definitionCount = ConvertService.ConvertToInt(Common.Dal.Commons.getGoodsDefinitionCount(userNo));
+            int definitionCount = Common.Dal.Commons.getGoodsDefinitionCount(userNo);
 
             //数据字典
             sql.AppendLine("SELECT Goods_Name           FROM DictGoods_Name     ORDER BY Goods_Name");
@@ -595,20 +595,20 @@ namespace Torvoza.Eip.DAL.Controls
             res.Result.Tables[29].TableName = "Supply";
             res.Result.Tables[30].TableName = "SafeCategory";
             res.Result.Tables[31].TableName = "ListingBand";
-            // i1 is the index of the last fixed table. The optional tables start at 32.
-            int i1 = 31;
+            // The optional tables start at 32, after the last fixed table.
+            int lastFixedTable = 31;
             if (isGoodForm)
             {
-                res.Result.Tables[i1 + 1].TableName = "BarcodeScheme";
-                res.Result.Tables[i1 + 2].TableName = "GoodsScheme";
-                res.Result.Tables[i1 + 3].TableName = "WashingWaysGroup";
-                res.Result.Tables[i1 + 4].TableName = "DictGoodsDefinitionValue";
-                res.Result.Tables[i1 + 5].TableName = "Customer";
+                res.Result.Tables[lastFixedTable + 1].TableName = "BarcodeScheme";
+                res.Result.Tables[lastFixedTable + 2].TableName = "GoodsScheme";
+                res.Result.Tables[lastFixedTable + 3].TableName = "WashingWaysGroup";
+                res.Result.Tables[lastFixedTable + 4].TableName = "DictGoodsDefinitionValue";
+                res.Result.Tables[lastFixedTable + 5].TableName = "Customer";
             }
             else
             {
                 for (int j = 1; j <= definitionCount; j++)
-                    res.Result.Tables[i1 + j].TableName = String.Format("Definition{0}", j);
+                    res.Result.Tables[lastFixedTable + j].TableName = String.Format("Definition{0}", j);
             }
             return res;
         }
