@@ -22,35 +22,32 @@ namespace Torvoza.Eip.DAL.Controls
         {
 
             DataSet ds = new DataSet();
-            DataTable dtV1 = new DataTable("__" + strTableName.ToLower() + "__");
-            ds.Tables.Add(dtV1);
-            dtV1 = ds.Tables[0];
-            dtV1.Columns.Add("ID", typeof(string));
-            dtV1.Columns.Add("Caption", typeof(string));
-            dtV1.Columns.Add("Data", typeof(string));
-            dtV1.Columns.Add("ConditionType", typeof(int));
+            DataTable conditionTable = new DataTable("__" + strTableName.ToLower() + "__");
+            ds.Tables.Add(conditionTable);
+            conditionTable.Columns.Add("ID", typeof(string));
+            conditionTable.Columns.Add("Caption", typeof(string));
+            conditionTable.Columns.Add("Data", typeof(string));
+            conditionTable.Columns.Add("ConditionType", typeof(int));
            
 
-            DataRow dr = dtV1.NewRow();
-            dtV1.Rows.Add(dr);
+            DataRow dr = conditionTable.NewRow();
+            conditionTable.Rows.Add(dr);
             dr["ID"] = "userno";
             dr["Data"] = userNo;//登录用户
             dr["ConditionType"] = "0";
 
             if (dtSelect != null && dtSelect.Count() > 0)
             {
-                var todlist = from a in dtSelect
-                              group a by a["FieldName"].ToString() into b //只有一个key，但也用分组，表示多个
-                              select b;
+                var fieldGroups = from a in dtSelect
+                                  group a by a["FieldName"].ToString() into b //只有一个key，但也用分组，表示多个
+                                  select b;
 
-                DataTable dtV = ds.Tables[0];
-
-                foreach (var a in todlist)
+                foreach (var a in fieldGroups)
                 {
                     //获取字段对应的中文名字
                     string strCaption = GetFieldCaption(type, a.Key);
                     string fieldName = GetFieldName(type, a.Key);
-                    ConvertConditionTable(a, strCaption, ds, dtV, fieldName);
+                    ConvertConditionTable(a, strCaption, ds, conditionTable, fieldName);
                 }
 
             }
