@@ -307,10 +307,10 @@ namespace Torvoza.Eip.DAL.Controls
                 {
                     sb.AppendLine("WHERE EXISTS (SELECT 1 FROM RightCostAccount WHERE UserNo = @UserNo AND CostAccountNo = B.CostAccountNo)");
                 }
-                var checkCAcount = db.GetSqlStringCommand(sb.ToString());
-                db.AddInParameter(checkCAcount, "UserNo", DbType.AnsiString, userNo);
-                checkCAcount.Connection = conn;
-                checkCAcount.ExecuteNonQuery();
+                var checkCostAccount = db.GetSqlStringCommand(sb.ToString());
+                db.AddInParameter(checkCostAccount, "UserNo", DbType.AnsiString, userNo);
+                checkCostAccount.Connection = conn;
+                checkCostAccount.ExecuteNonQuery();
 
                 var cmd = db.GetSqlStringCommand(string.Format("SELECT * FROM [{0}]", tmpTableName));
                 cmd.Connection = conn;
